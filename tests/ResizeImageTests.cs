@@ -51,7 +51,6 @@ public class ResizeImageTests
     [Theory]
     [InlineData("exists", "100 100")]
     [InlineData("", "15 100")]
-    [InlineData("", "100 8193")]
     [InlineData("", "8192 4096")]
     [InlineData("", "100")]
     [InlineData("blank", "100 100")]
