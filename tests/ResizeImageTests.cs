@@ -44,6 +44,8 @@ public class ResizeImageTests
     public void CopiesAPngAlreadyAtTheSize()
     {
         string input = Image(100, 100, Color.Blue), output = Path.Combine(dir, "out.png");
+        // Bytes after the image's end, which no re-encoding would keep.
+        File.AppendAllText(input, "kept");
         Assert.Equal(0, Resize(input, output, "100 100", input));
         Assert.Equal(File.ReadAllBytes(input), File.ReadAllBytes(output));
     }
