@@ -94,7 +94,7 @@ namespace Windows.Storage.Streams
 namespace Windows.Graphics.Imaging
 {
     // GDI+ keeps 32-bit pixels as BGRA, so the format and alpha mode asked for are taken as given.
-    public enum BitmapPixelFormat { Bgra8 = 87 }
+    public enum BitmapPixelFormat { Bgra8 }
 
     public enum BitmapAlphaMode { Premultiplied }
 
