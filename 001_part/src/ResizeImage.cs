@@ -9,27 +9,27 @@ internal static class ResizeImage
         int height = output.Height;
         using (System.Drawing.Bitmap original = new System.Drawing.Bitmap(originalPath))
         {
-            int blackOutput = 0;
-            int blackOriginal = 0;
-            int opaqueOutput = 0;
-            int opaqueOriginal = 0;
+            int maxColorOutput = 0;
+            int maxColorOriginal = 0;
+            int maxAlphaOutput = 0;
+            int maxAlphaOriginal = 0;
             for (int y = 0; y < 16; y++)
             {
                 for (int x = 0; x < 16; x++)
                 {
                     // Samples a 16x16 grid. For width 100, x=15 reads column 93.
-                    System.Drawing.Color o = output.GetPixel(Math.Min(width - 1, x * width / 16), Math.Min(height - 1, y * height / 16));
-                    System.Drawing.Color i = original.GetPixel(Math.Min(original.Width - 1, x * original.Width / 16), Math.Min(original.Height - 1, y * original.Height / 16));
-                    blackOutput = Math.Max(blackOutput, Math.Max(o.R, Math.Max(o.G, o.B)));
-                    blackOriginal = Math.Max(blackOriginal, Math.Max(i.R, Math.Max(i.G, i.B)));
-                    opaqueOutput = Math.Max(opaqueOutput, o.A);
-                    opaqueOriginal = Math.Max(opaqueOriginal, i.A);
+                    System.Drawing.Color outputPixel = output.GetPixel(Math.Min(width - 1, x * width / 16), Math.Min(height - 1, y * height / 16));
+                    System.Drawing.Color originalPixel = original.GetPixel(Math.Min(original.Width - 1, x * original.Width / 16), Math.Min(original.Height - 1, y * original.Height / 16));
+                    maxColorOutput = Math.Max(maxColorOutput, Math.Max(outputPixel.R, Math.Max(outputPixel.G, outputPixel.B)));
+                    maxColorOriginal = Math.Max(maxColorOriginal, Math.Max(originalPixel.R, Math.Max(originalPixel.G, originalPixel.B)));
+                    maxAlphaOutput = Math.Max(maxAlphaOutput, outputPixel.A);
+                    maxAlphaOriginal = Math.Max(maxAlphaOriginal, originalPixel.A);
                 }
             }
             // Throws when the output has no colour above zero while the original has colour and
             // opacity above 16, or when the output is fully transparent but the original is not.
             // Nothing is written then.
-            if ((blackOutput == 0 && blackOriginal > 16 && opaqueOriginal > 16) || (opaqueOutput == 0 && opaqueOriginal > 16))
+            if ((maxColorOutput == 0 && maxColorOriginal > 16 && maxAlphaOriginal > 16) || (maxAlphaOutput == 0 && maxAlphaOriginal > 16))
                 throw new IOException("GPU returned an unexpectedly blank image; original retained");
         }
     }
