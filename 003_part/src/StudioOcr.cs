@@ -56,12 +56,12 @@ internal class StudioOcr {
                     return 4;
                 }
 
-                var software = decoder.GetSoftwareBitmapAsync(
+                var bitmap = decoder.GetSoftwareBitmapAsync(
                     BitmapPixelFormat.Bgra8,
                     BitmapAlphaMode.Premultiplied).AsTask().GetAwaiter().GetResult();
 
                 try {
-                    var result = engine.RecognizeAsync(software).AsTask().GetAwaiter().GetResult();
+                    var result = engine.RecognizeAsync(bitmap).AsTask().GetAwaiter().GetResult();
                     // Lines without words are dropped because Min and Max throw on an empty
                     // sequence.
                     var elements = result.Lines
@@ -80,8 +80,8 @@ internal class StudioOcr {
                     // intact.
                     Console.OpenStandardOutput().Write(jsonBytes, 0, jsonBytes.Length);
                 } finally {
-                    if (software != null) {
-                        software.Dispose();
+                    if (bitmap != null) {
+                        bitmap.Dispose();
                     }
                 }
             }
