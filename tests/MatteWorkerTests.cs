@@ -14,7 +14,7 @@ public class MatteWorkerTests
         byte[] input = new byte[frames.Length * 4], output;
         Buffer.BlockCopy(frames, 0, input, 0, input.Length);
 
-        Assert.Equal(0, Program.Run("002_part/bin/MatteWorker.exe", "", input, out output));
+        Assert.Equal(0, Program.Run("MatteWorker/bin/MatteWorker.exe", "", input, out output));
         Assert.Equal(2 * Pixels * 4, output.Length);
         float[] mattes = new float[2 * Pixels];
         Buffer.BlockCopy(output, 0, mattes, 0, output.Length);
@@ -32,7 +32,7 @@ public class MatteWorkerTests
     public void InputEndingPartwayThroughAFrameExits2()
     {
         byte[] output;
-        Assert.Equal(2, Program.Run("002_part/bin/MatteWorker.exe", "", new byte[3 * Pixels * 4 + 100], out output));
+        Assert.Equal(2, Program.Run("MatteWorker/bin/MatteWorker.exe", "", new byte[3 * Pixels * 4 + 100], out output));
         // The whole first frame is still answered.
         Assert.Equal(Pixels * 4, output.Length);
     }

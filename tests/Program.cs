@@ -11,7 +11,7 @@ internal static class Program
     private static string FindRoot()
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "001_part"))) dir = Path.GetDirectoryName(dir);
+        while (!Directory.Exists(Path.Combine(dir, "ResizeImage"))) dir = Path.GetDirectoryName(dir);
         return dir;
     }
 

@@ -21,7 +21,7 @@ public class ResizeImageTests
     private int Resize(string input, string output, string size, string original)
     {
         byte[] stdout;
-        return Program.Run("001_part/bin/ResizeImage.exe", "\"" + input + "\" \"" + output + "\" " + size + " \"" + original + "\"", new byte[0], out stdout);
+        return Program.Run("ResizeImage/bin/ResizeImage.exe", "\"" + input + "\" \"" + output + "\" " + size + " \"" + original + "\"", new byte[0], out stdout);
     }
 
     [Fact]

@@ -29,7 +29,7 @@ public class StudioOcrTests
     public void PrintsEachLineWithItsBox()
     {
         byte[] output;
-        Assert.Equal(0, Program.Run("003_part/bin/StudioOcr.exe", "", Png(640, 220, "Hello world", "Second line here"), out output));
+        Assert.Equal(0, Program.Run("StudioOcr/bin/StudioOcr.exe", "", Png(640, 220, "Hello world", "Second line here"), out output));
         var lines = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(Encoding.UTF8.GetString(output));
         Assert.Equal(new[] { "Hello world", "Second line here" }, lines.Select(line => (string)line["text"]));
         // Each box lies inside the image, below the one before it.
@@ -53,7 +53,7 @@ public class StudioOcrTests
     {
         byte[] input = kind == "big" ? new byte[32 * 1024 * 1024 + 1] : Png(kind == "wide" ? 10001 : 100, 20), output;
         string tessdata = kind == "no language" ? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName : null;
-        Assert.Equal(exitCode, Program.Run("003_part/bin/StudioOcr.exe", "", input, out output, tessdata));
+        Assert.Equal(exitCode, Program.Run("StudioOcr/bin/StudioOcr.exe", "", input, out output, tessdata));
         Assert.Empty(output);
     }
 }
